@@ -108,6 +108,9 @@ public class IdentityManagementService : IIdentityManagementService
     /// </summary>
     private DateTimeOffset? AuthorizationTokenExpiration { get; set; }
 
+    // Lets one call at a time check and refresh the token and the shared header.
+    private readonly SemaphoreSlim _tokenLock = new(1, 1);
+
     private async Task RefreshAuthTokenAsync()
     {
         var tokenResponse = await _openIddictService.AuthenticateWithClientCredentialsAsync(new ClientCredentialsAuthenticationRequest
@@ -125,11 +128,19 @@ public class IdentityManagementService : IIdentityManagementService
     {
         // A token is reused only while its known expiry is later than now; a first call, a null
         // expiry or a passed expiry all fetch a new one.
-        if (AuthorizationTokenExpiration is not null && AuthorizationTokenExpiration > DateTimeOffset.Now)
+        await _tokenLock.WaitAsync();
+        try
         {
-            return;
+            if (AuthorizationTokenExpiration is not null && AuthorizationTokenExpiration > DateTimeOffset.Now)
+            {
+                return;
+            }
+            await RefreshAuthTokenAsync();
         }
-        await RefreshAuthTokenAsync();
+        finally
+        {
+            _tokenLock.Release();
+        }
     }
     #endregion
 }
