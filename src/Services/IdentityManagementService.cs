@@ -80,7 +80,7 @@ public class IdentityManagementService : IIdentityManagementService
     public async Task<UserModel> RegisterUserAsync(RegisterUserParam userParam)
     {
         await RefreshAuthTokenIfExpiredAsync();
-        var result = await _httpClient.PostAsJsonAsync($"api/external/users", userParam);
+        var result = await _httpClient.PostAsJsonAsync("api/external/users", userParam);
         result.EnsureSuccessStatusCode();
         return await result.Content.ReadFromJsonAsync<UserModel>();
     }
