@@ -11,9 +11,7 @@ using OpenIddict.Client;
 
 namespace ELTEFEN.IdentyQuant.ManagementSdk.Extensions;
 
-#pragma warning disable IDE0130 // Namespace does not match folder structure
 public static class ServiceCollectionExtensions
-#pragma warning restore IDE0130 // Namespace does not match folder structure
 {
     public static IServiceCollection AddIdentityManagementService(this IServiceCollection services, OpenIddictClientRegistration registration)
     {
